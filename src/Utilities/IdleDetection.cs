@@ -1,0 +1,118 @@
+using System;
+using System.Threading;
+
+namespace DeviceFirmwareUpdaterPC.Utilities
+{
+    /// <summary>
+    /// Polls once a second and raises the timeout after 180 seconds without recorded activity, then
+    /// restarts the count.
+    /// </summary>
+    public class IdleDetection : ITimeoutPublisher
+    {
+        #region Delegates
+
+        private delegate void Timeout(ITimeoutPublisher publisher);
+
+        #endregion
+
+        #region Properties
+
+        public DateTime LastActivity
+        {
+            set
+            {
+                lock (_lastActivityLock)
+                {
+                    _lastActivityTime = value;
+                }
+            }
+        }
+
+        public IdleDetection Instance
+        {
+            get { return _instance; }
+        }
+
+        #endregion
+
+        #region Fields
+
+        private DateTime _lastActivityTime = GetLocalTime();
+        private readonly object _lastActivityLock = new object();
+        private bool _doRun = true;
+        private readonly ManualResetEvent _wait = new ManualResetEvent(true);
+
+        #endregion
+
+        private event Timeout TimeoutEvent;
+
+        /// <summary>
+        /// Creating an instance creates another in its field initializer, so construction recurses
+        /// without end.
+        /// </summary>
+        private readonly IdleDetection _instance = new IdleDetection();
+
+        private IdleDetection()
+        {
+            var idleCheck = new Thread(CheckForExceededIdleTime)
+            {
+                Name = "IdleDetection-" + DateTime.Now,
+                IsBackground = true
+            };
+            idleCheck.Start();
+        }
+
+        private void CheckForExceededIdleTime()
+        {
+            while (_doRun)
+            {
+                // Blocks while paused; Resume restarts the idle count so the pause itself is not
+                // counted as idle time.
+                _wait.WaitOne();
+                // Rechecked after the wait so a stop during a pause ends the loop without firing a
+                // timeout.
+                if (!_doRun) return;
+
+                DateTime scheduledPoint = _lastActivityTime.AddSeconds(180); // Use to be idle time setting
+                DateTime now = GetLocalTime();
+                if ((scheduledPoint < now))
+                {
+                    _instance.NotifyTimeout();
+                    _lastActivityTime = GetLocalTime();
+                }
+
+                Thread.Sleep(1000);
+            }
+        }
+
+        public void StopRunning()
+        {
+            // Takes effect within about one second, or on the next Resume if paused.
+            _doRun = false;
+        }
+
+        public void Pause()
+        {
+            _wait.Reset();
+        }
+
+        public void Resume()
+        {
+            _lastActivityTime = GetLocalTime();
+            _wait.Set();
+        }
+
+        public void NotifyTimeout()
+        {
+            if (TimeoutEvent != null)
+            {
+                TimeoutEvent.Invoke(this);
+            }
+        }
+
+        private static DateTime GetLocalTime()
+        {
+            return DateTime.Now;
+        }
+    }
+}
