@@ -240,6 +240,7 @@ namespace DeviceFirmwareUpdaterPC
         public const byte C = 0x43;
         public const byte NAK = 0x15;
         public const byte STX = 0x02;
+        public const byte EOT = 0x04;
         public const byte NULL = 0x00;
         public const byte SPACE = 0x20;
         public const byte SUB = 0x1A;

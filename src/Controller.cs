@@ -142,7 +142,7 @@ namespace DeviceFirmwareUpdaterPC
             {
                 // A short-lived probe port; it is stopped before any upload port opens on the same
                 // COM number.
-                var temp = new G5Port(_portNum, isAGoesTransmitter: false);
+                var temp = new G5Port(_portNum, updateFirmware: false);
                 temp.OnRefreshProgress += RefreshProgress;
                 temp.OnFileUploadComplete += FinishUpload;
                 temp.OnSetStatus += UpdateStatus;
@@ -177,7 +177,7 @@ namespace DeviceFirmwareUpdaterPC
             }
 
                 // Every model other than G5 is probed as a G6.
-                var tempPort = new G6Port(_portNum, isAGoesTransmitter: false);
+                var tempPort = new G6Port(_portNum, updateFirmware: false);
             tempPort.OnRefreshProgress += RefreshProgress;
             tempPort.OnFileUploadComplete += FinishUpload;
             tempPort.OnSetStatus += UpdateStatus;

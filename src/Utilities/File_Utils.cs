@@ -15,13 +15,16 @@ namespace DeviceFirmwareUpdaterPC.Utilities
         }
 
         /// <summary>
-        /// The count argument is not used; exactly one byte is written.
+        /// Writes the byte count times.
         /// </summary>
         public static void FileWrite(FileStream fileHandle, byte b, int count)
         {
-            var buffer = new byte[1];
+            var buffer = new byte[count];
 
-            buffer[0] = b;
+            for (var i = 0; i < count; i++)
+            {
+                buffer[i] = b;
+            }
 
             FileWrite(fileHandle, buffer, buffer.Length);
         }

@@ -102,6 +102,16 @@ namespace DeviceFirmwareUpdaterPC.Utilities
             _wait.Set();
         }
 
+        public void RegisterListener<T>(T listener) where T : ITimeoutListener
+        {
+            TimeoutEvent += listener.OnTimeout;
+        }
+
+        public void UnregisterListener<T>(T listener) where T : ITimeoutListener
+        {
+            TimeoutEvent -= listener.OnTimeout;
+        }
+
         public void NotifyTimeout()
         {
             if (TimeoutEvent != null)

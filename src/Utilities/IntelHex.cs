@@ -181,7 +181,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                             // Normal output is one contiguous image, so gaps between records are
                             // filled with the last written byte. The fill loop stops one byte
                             // short of tmp0.
-                            if (protocol == ProtocolType.Normal)
+                            if (protocol == ProtocolType.Standard)
                             {
                                 if (tmp0 > 0)
                                     for (var j = SegmentStart; j < tmp0 - 1; j++) // fill address gaps
@@ -225,7 +225,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
 
                             break;
                         case ((int) RecordType.EndFile):
-                            if (protocol == ProtocolType.Normal)
+                            if (protocol == ProtocolType.Standard)
                             {
                                 // Pads the plain image to a multiple of 4 bytes. For example, 10
                                 // bytes gets 2 fill bytes.

@@ -16,7 +16,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
         /// Reads count bytes from the array's lower bound as a big-endian value. More than 4 bytes
         /// overflow the uint.
         /// </summary>
-        public static uint ValueFromBytesInBigEndian(byte[] b, ushort count)
+        public static uint ValueFromBytesInBigEndian(this byte[] b, ushort count)
         {
             uint r = 0;
             var o = (ushort) b.GetLowerBound(0);
