@@ -422,7 +422,7 @@ namespace DeviceFirmwareUpdaterPC
                 // with 0x5A and sent as the last data reply at its full requested length.
                 if (_managerProperties.ProgControl.CurReadSize < _managerProperties.ProgControl.CurProgDataSize)
                 {
-                    for (ushort index = (ushort) (_managerProperties.ProgControl.CurReadSize + 1);
+                    for (ushort index = _managerProperties.ProgControl.CurReadSize;
                         index <= _managerProperties.ProgControl.CurProgDataSize;
                         index++)
                     {

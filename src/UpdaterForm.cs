@@ -82,7 +82,7 @@ namespace DeviceFirmwareUpdaterPC
 
         private void UpdaterFormLoad(object sender, EventArgs e)
         {
-            _comList = new List<string>(SerialPort.GetPortNames());
+            _comList = new List<string>(Device.Port.GetPortNames());
 
             #region fill view from sort of persisted settings
 
@@ -252,6 +252,10 @@ namespace DeviceFirmwareUpdaterPC
         {
             var monitorForm = new MonitorPage(uploadData as UploadData);
             monitorForm.StartPosition = FormStartPosition.CenterScreen;
+            // Mono raises Load, which starts the upload thread, before it records the window's
+            // thread, so InvokeRequired would answer false on that thread; creating the handle
+            // first records it.
+            _ = monitorForm.Handle;
             monitorForm.ShowDialog();
         }
         #endregion

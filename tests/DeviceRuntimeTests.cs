@@ -74,7 +74,7 @@ namespace DeviceFirmwareUpdaterPC.Tests
         {
             _properties.CloseBinaryFileStream();
             File.Delete(_hexName);
-            File.Delete(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(_hexName, ".FWB")));
+            File.Delete(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(_hexName, ".fwb")));
         }
 
         [Fact]

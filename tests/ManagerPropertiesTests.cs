@@ -45,7 +45,7 @@ namespace DeviceFirmwareUpdaterPC.Tests
             {
                 properties.CloseBinaryFileStream();
                 File.Delete(name);
-                File.Delete(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(name, ".FWB")));
+                File.Delete(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(name, ".fwb")));
             }
         }
     }

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using DeviceFirmwareUpdaterPC.Device.Physical;
 using DeviceFirmwareUpdaterPC.Device.Physical.SerialPort;
@@ -101,6 +103,16 @@ namespace DeviceFirmwareUpdaterPC.Device
 		}
 
 		#region Public methods
+		/// <summary>
+		/// The system's serial port names and the names of the COM* entries in the working folder,
+		/// where Mono on Linux opens a port named "COMn".
+		/// </summary>
+		public new static string[] GetPortNames()
+		{
+			return System.IO.Ports.SerialPort.GetPortNames()
+				.Concat(Directory.GetFileSystemEntries(".", "COM*").Select(Path.GetFileName)).ToArray();
+		}
+
 		/// <summary>
 		/// Releases all underlying objects and threads.
 		/// </summary>
