@@ -461,18 +461,12 @@ namespace DeviceFirmwareUpdaterPC
         /// Maps the current flash address to a lower restart address so that a resumed upload
         /// begins on a boundary already known to be good. Addresses are taken relative to
         /// 0x01000000. For example, 0x01005000 gives relative 0x5000, which falls below 0x6000, so
-        /// the restart address is 0x01001000. reprogAddress is written only when the result is
-        /// true.
+        /// the restart address is 0x01001000. reprogStartAddress is written only when the result
+        /// is true.
         /// </summary>
-        private static bool CalcReprogStartAddress(uint startProgAddress, uint currProgAddress, ref uint reprogAddress)
+        private static bool CalcReprogStartAddress(uint startProgAddress, uint currProgAddress, ref uint reprogStartAddress)
         {
-            // The caller derives the sent size as current minus start, so a current address below
-            // the start would wrap the unsigned difference.
-            if (currProgAddress < startProgAddress)
-            {
-                return false;
-            }
-
+            uint reprogAddress = 0;
             var validReprogAddr = true;
             // This is unsigned arithmetic. An address below 0x01000000 wraps to a very large value
             // and ends in the final else, so it is rejected rather than mapped.
@@ -529,7 +523,15 @@ namespace DeviceFirmwareUpdaterPC
                 validReprogAddr = false;
             }
 
-            return validReprogAddr;
+            // The caller derives the sent size as the restart address minus the start, so a
+            // restart address below the start would wrap the unsigned difference.
+            if (!validReprogAddr || reprogAddress < startProgAddress)
+            {
+                return false;
+            }
+
+            reprogStartAddress = reprogAddress;
+            return true;
         }
     }
 }

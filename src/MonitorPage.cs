@@ -158,7 +158,7 @@ namespace DeviceFirmwareUpdaterPC
             // This takes the file name after the last backslash and swaps its extension for
             // ".fwb". For example, "C:\data\fw.hex" becomes "fw.fwb", which is then looked up in
             // the temp folder.
-            string file = _managerProperties.HexFilenameAndPath.Substring(_managerProperties.HexFilenameAndPath.LastIndexOf(@"\") + 1);
+            string file = UploadData.TheContext.HexFilenameAndPath.Substring(UploadData.TheContext.HexFilenameAndPath.LastIndexOf(@"\") + 1);
             file = file.Replace(file.Substring(file.LastIndexOf(".")), ".fwb");
 
             // The binary stream must be closed before the deletes below, or the files may still be
@@ -166,7 +166,7 @@ namespace DeviceFirmwareUpdaterPC
             Manager.Instance.GetProperties((int)UploadData.TheContext.Port).CloseBinaryFileStream();
             try
             {
-                FileUtils.FileDelete(_managerProperties.HexFilenameAndPath);
+                FileUtils.FileDelete(UploadData.TheContext.HexFilenameAndPath);
                 FileUtils.FileDelete(Path.GetTempPath() + file);
             }
             catch (Exception)

@@ -99,9 +99,7 @@ namespace DeviceFirmwareUpdaterPC
 
             cbxPorts.DataSource = _comList;
 
-            // SelectedText sets the highlighted edit text, not the selected item, so the saved
-            // port is not reliably reselected.
-            cbxPorts.SelectedText = Properties.Settings.Default.COM;
+            cbxPorts.Text = Properties.Settings.Default.COM;
 
             Application.DoEvents();
         }
@@ -110,7 +108,7 @@ namespace DeviceFirmwareUpdaterPC
         {
             Properties.Settings.Default.Model = cbxModel.Text;
             Properties.Settings.Default.Device = cbxDevice.Text;
-            Properties.Settings.Default.COM = cbxPorts.SelectedText;
+            Properties.Settings.Default.COM = cbxPorts.Text;
             Properties.Settings.Default.Path = txtFile.Text;
             // Unsubscribes the handler that each upload adds to the static event, so the closed
             // form is not kept alive or called back.

@@ -104,7 +104,10 @@ def bootloader(master, args):
         raise ValueError('unexpected reply to StartUpload: %r' % bytes([kind]))
     data = bytearray()
     while kind != LAST_PROGRAM_DATA:
-        os.write(master, frame(MORE_PROGRAM_DATA))
+        more = frame(MORE_PROGRAM_DATA)
+        os.write(master, more[:1])
+        time.sleep(args.pause_ms / 1000)
+        os.write(master, more[1:])
         kind, block = read_frame(master)
         if kind not in (MORE_PROGRAM_DATA, LAST_PROGRAM_DATA):
             raise ValueError('unexpected reply to MoreProgramData: %r' % bytes([kind]))
@@ -125,6 +128,8 @@ def main():
     parser.add_argument('--serial', default='12345')
     parser.add_argument('--output', default='received.bin', help='file for the uploaded image')
     parser.add_argument('--silent-application', action='store_true', help='the application never answers')
+    parser.add_argument('--pause-ms', type=int, default=0,
+                        help='pause after the kind byte of each MoreProgramData frame, in ms')
     args = parser.parse_args()
 
     master, slave = os.openpty()

@@ -141,6 +141,13 @@ namespace DeviceFirmwareUpdaterPC.Tests
             Assert.Equal(UploadState.Programming, _properties.CurState);
             Assert.Equal(data.Skip(0x4000).Take(1024), block.ProgramData.Take(1024));
 
+            // 0x01005000 maps to 0x01001000, below the load address: refused, the address kept.
+            _properties.ProgControl.CurProgAddr = 0x01005000;
+            Assert.Null(Send(CommandKind.Unknown));
+            Assert.Equal(UploadResult.Failed, _properties.UploadResult);
+            Assert.Equal(0x01005000u, _properties.ProgControl.CurProgAddr);
+
+            _properties.UploadResult = UploadResult.None;
             _properties.ProgControl.CurProgAddr = 0x01003FFF;
             Assert.Null(Send(CommandKind.Unknown));
             Assert.Equal(UploadResult.Failed, _properties.UploadResult);

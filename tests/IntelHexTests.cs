@@ -38,6 +38,20 @@ namespace DeviceFirmwareUpdaterPC.Tests
         }
 
         [Fact]
+        public void StandardLayoutFillsAGapBetweenRecordsUpToTheNextRecordsAddress()
+        {
+            var first = HexImage.Data(4);
+            var second = new byte[] { 0xAB, 0xCD, 0xEF, 0x12 };
+            var hex = HexImage.Record(0, 0x4000, first) + HexImage.Record(0, 0x4008, second) + HexImage.Record(1, 0);
+
+            var binary = Convert(hex, ProtocolType.Standard, out var converted);
+
+            Assert.True(converted);
+            var expected = new byte[] { 0, 0, 0x40, 0 }.Concat(first).Concat(Enumerable.Repeat((byte)0xFF, 4)).Concat(second);
+            Assert.Equal(expected, binary);
+        }
+
+        [Fact]
         public void EnhancedLayoutIsSegmentCountThenAddressAndLengthPerSegment()
         {
             var first = HexImage.Data(4);

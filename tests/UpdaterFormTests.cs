@@ -67,10 +67,14 @@ namespace DeviceFirmwareUpdaterPC.Tests
             settings.Model = "G6";
             settings.Path = "G61_APP_V2.7.hex";
             using (new Pty("COM17"))
+            using (new Pty("COM20"))
             {
+                // The saved port is not the list's first entry, which is selected when none comes back.
+                var names = Device.Port.GetPortNames();
+                settings.COM = names.Last();
                 var form = new UpdaterForm();
                 string[] devices = null, models = null, ports = null;
-                string model = null, path = null;
+                string model = null, path = null, port = null;
                 Drive(form, () =>
                 {
                     devices = Get<ComboBox>(form, "cbxDevice").Items.Cast<object>().Select(i => i.ToString()).ToArray();
@@ -78,17 +82,22 @@ namespace DeviceFirmwareUpdaterPC.Tests
                     ports = Get<ComboBox>(form, "cbxPorts").Items.Cast<object>().Select(i => i.ToString()).ToArray();
                     model = Get<ComboBox>(form, "cbxModel").Text;
                     path = Get<TextBox>(form, "txtFile").Text;
+                    port = Get<ComboBox>(form, "cbxPorts").Text;
                     Get<ComboBox>(form, "cbxModel").SelectedItem = ModelType.G5;
+                    Get<ComboBox>(form, "cbxPorts").SelectedIndex = 0;
                 });
 
                 Assert.Equal(new[] { "GOES" }, devices);
                 Assert.Equal(new[] { "G5", "G6" }, models);
                 Assert.Contains("COM17", ports);
+                Assert.All(ports, name => Assert.StartsWith("COM", name));
                 Assert.Equal("G6", model);
                 Assert.Equal("G61_APP_V2.7.hex", path);
+                Assert.Equal(names.Last(), port);
                 settings.Reload();
                 Assert.Equal("G5", settings.Model);
                 Assert.Equal(string.Empty, settings.Path);
+                Assert.Equal(names.First(), settings.COM);
             }
         }
 

@@ -149,6 +149,31 @@ namespace DeviceFirmwareUpdaterPC.Tests
         }
 
         [Fact]
+        public void FrameWhoseBytesPauseWithinTheReadTimeoutIsStillRead()
+        {
+            HexImage.Write("G61_APP_V2.7-COM18.HEX", 0x08004000, HexImage.Data(2000));
+            using (new Transmitter(18, "--device-id G61 --firmware 2.3 --pause-ms 300"))
+            {
+                var status = Upload(ModelType.G6, 18, "G61_APP_V2.7-COM18.HEX", "to V2.7.");
+
+                Assert.Contains("G6 has been successfully updated to V2.7.", status);
+            }
+        }
+
+        [Fact]
+        public void ClosingAfterAFileNameThatDoesNotParseDeletesTheCopy()
+        {
+            HexImage.Write("G61-APP-V2.7-COM19.hex", 0x08004000, HexImage.Data(100));
+            using (new Transmitter(19, "--device-id G61 --firmware 2.3"))
+            {
+                var status = Upload(ModelType.G6, 19, "G61-APP-V2.7-COM19.hex", "GOES version check failed");
+
+                Assert.Contains("Firmware file is not a valid version", status);
+            }
+            Assert.False(File.Exists("G61-APP-V2.7-COM19.hex"));
+        }
+
+        [Fact]
         public void FileOfAnotherMajorVersionIsRefusedBeforeAnyTransfer()
         {
             HexImage.Write("G61_APP_V3.0-COM13.HEX", 0x08004000, HexImage.Data(100));

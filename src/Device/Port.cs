@@ -105,12 +105,14 @@ namespace DeviceFirmwareUpdaterPC.Device
 		#region Public methods
 		/// <summary>
 		/// The system's serial port names and the names of the COM* entries in the working folder,
-		/// where Mono on Linux opens a port named "COMn".
+		/// where Mono on Linux opens a port named "COMn"; only names that begin with "COM", as the
+		/// program opens ports as "COM" and a number.
 		/// </summary>
 		public new static string[] GetPortNames()
 		{
 			return System.IO.Ports.SerialPort.GetPortNames()
-				.Concat(Directory.GetFileSystemEntries(".", "COM*").Select(Path.GetFileName)).ToArray();
+				.Concat(Directory.GetFileSystemEntries(".", "COM*").Select(Path.GetFileName))
+				.Where(name => name.StartsWith("COM")).ToArray();
 		}
 
 		/// <summary>

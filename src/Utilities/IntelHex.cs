@@ -179,12 +179,11 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                             }
 
                             // Normal output is one contiguous image, so gaps between records are
-                            // filled with the last written byte. The fill loop stops one byte
-                            // short of tmp0.
+                            // filled with 0xFF up to tmp0.
                             if (protocol == ProtocolType.Standard)
                             {
                                 if (tmp0 > 0)
-                                    for (var j = SegmentStart; j < tmp0 - 1; j++) // fill address gaps
+                                    for (var j = SegmentStart; j < tmp0; j++) // fill address gaps
                                     {
                                         ++SegmentStart;
                                         ++FlashBytes;

@@ -169,7 +169,7 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
                 if (-1 != timeMs)
                 {
                     var dtPerfomanceTimerStop = new TimeSpan(DateTime.Now.Ticks);
-                    if (dtPerfomanceTimerStop.Subtract(dtPerfomanceTimerStart).TotalMilliseconds >= signalToReadWaitCounterMs)
+                    if (dtPerfomanceTimerStop.Subtract(dtPerfomanceTimerStart).TotalMilliseconds >= timeMs)
                     {
                         retVal = false; // Only process until total delay in milliseconds has completed (optimized).
                         break;
