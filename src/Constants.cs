@@ -97,7 +97,11 @@ namespace DeviceFirmwareUpdaterPC
         /// </summary>
         public const int SECTOR_SIZE = 1024;
 
-        public const string ADMINISTRATOR_PASSWORD = "test";
+        /// <summary>
+        /// Read from the application setting AdministratorPassword, so that no password is built
+        /// into the program; empty until the setting is given.
+        /// </summary>
+        public static string ADMINISTRATOR_PASSWORD => Properties.Settings.Default.AdministratorPassword;
 
         // Maximum serial ports allowed in Windows
         public const int MAX_WINDOWS_COMPORTS = 256;

@@ -267,12 +267,14 @@ namespace DeviceFirmwareUpdaterPC
         {
             //Convert the hex file to hte right format
             ConvertAndOpenBinaryFileStream();
-            // A failed conversion is only reported; the upload steps below still run.
+            // A failed conversion is reported and ends the upload before any port is opened.
             if (_managerProperties.UploadResult != UploadResult.Passed)
             {
                 AddError("Failed To Convert Hex File");
                 AddError(_monitorPage.UploadData.TheContext.Message);
                 AddError(_monitorPage.UploadData.TheContext.Notes);
+                _monitorPage.FileUploadComplete();
+                return;
             }
 
             try
@@ -375,7 +377,19 @@ namespace DeviceFirmwareUpdaterPC
                 UpdateStatus("Checking GOES Version and Type for Compatibility...");
 
                 // Connect and check the version here to make sure we start creating the right ProgControlrecord...
-                if (DeviceTypeCheck() == true)
+                bool isDeviceDetected;
+                try
+                {
+                    isDeviceDetected = DeviceTypeCheck();
+                }
+                catch (ArgumentException e)
+                {
+                    // The port's constructor refuses a port that has gone since the list was
+                    // filled, e.g. an unplugged adapter.
+                    AddError(e.Message);
+                    isDeviceDetected = false;
+                }
+                if (isDeviceDetected)
                 {
                     UpdateStatus("Device type check complete");
 

@@ -50,9 +50,13 @@ namespace DeviceFirmwareUpdaterPC
             // Properties are fetched again for this port on every handler rather than relying on
             // the copy cached in the constructor.
             _managerProperties = Manager.Instance.GetProperties(_portNum);
-            // The progress counter is reset and the start time is recorded for each start command,
-            // including the restart after reprogramming.
-            _managerProperties.ProgControl.SentProgDataSize = 0;
+            // The start time is recorded for each start command, including the restart after
+            // reprogramming. The progress counter is reset except on that restart, where it was
+            // set from the restart address.
+            if (_managerProperties.CurState != UploadState.Reprogramming)
+            {
+                _managerProperties.ProgControl.SentProgDataSize = 0;
+            }
             _managerProperties.ProgrammingStartTime = DateTime.Now;
 
             var record = (command is StartUploadCommand) ? ((StartUploadCommand) command).Record : ((StartUploadSdiCommand) command).Record;
@@ -316,8 +320,8 @@ namespace DeviceFirmwareUpdaterPC
 
                     // The chunk size is the remainder of the segment, capped at MaxProgDataSize.
                     // For example, 3000 bytes left with a cap of 1024 gives 1024.
-                    _managerProperties.ProgControl.CurProgDataSize = (ushort) (_managerProperties.ProgControl.CurSegmentTotalSize -
-                                                                   _managerProperties.ProgControl.CurSegmentReadSize);
+                    _managerProperties.ProgControl.CurProgDataSize = (ushort) Math.Min(_managerProperties.ProgControl.CurSegmentTotalSize -
+                                                                   _managerProperties.ProgControl.CurSegmentReadSize, ushort.MaxValue);
                     if (_managerProperties.ProgControl.CurProgDataSize > _managerProperties.ProgControl.MaxProgDataSize)
                     {
                         _managerProperties.ProgControl.CurProgDataSize = _managerProperties.ProgControl.MaxProgDataSize;
@@ -423,7 +427,7 @@ namespace DeviceFirmwareUpdaterPC
                 if (_managerProperties.ProgControl.CurReadSize < _managerProperties.ProgControl.CurProgDataSize)
                 {
                     for (ushort index = _managerProperties.ProgControl.CurReadSize;
-                        index <= _managerProperties.ProgControl.CurProgDataSize;
+                        index < _managerProperties.ProgControl.CurProgDataSize;
                         index++)
                     {
                         buf[index] = 0x5A;

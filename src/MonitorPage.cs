@@ -155,6 +155,9 @@ namespace DeviceFirmwareUpdaterPC
                 }
                 _controller = null;
             }
+            // The YModem transfer is stopped after its handlers are detached, so no late callbacks
+            // reach a closing form, and before the files it sends are deleted.
+            if (_yModem != null) { _yModem.StopProgram(); }
             // This takes the file name after the last backslash and swaps its extension for
             // ".fwb". For example, "C:\data\fw.hex" becomes "fw.fwb", which is then looked up in
             // the temp folder.
@@ -174,10 +177,6 @@ namespace DeviceFirmwareUpdaterPC
                 string tempFileMsg = @"An error occured while deleting temp files";
                 MessageBox.Show(tempFileMsg);
             }
-            // The YModem transfer is stopped last, after its handlers are detached, so no late
-            // callbacks reach a closing form.
-            if (_yModem != null) { _yModem.StopProgram(); }
-            
         }
         private void AddError(string error)
         {

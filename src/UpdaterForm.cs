@@ -175,8 +175,9 @@ namespace DeviceFirmwareUpdaterPC
                         Name = "MonitorPage Thread - " + context.PortName + DateTime.Now
                     };
                     _monitorThread.Start(convert);
-                    // Subscribed once per started upload; repeated uploads add further
-                    // subscriptions to the static event.
+                    // Removed before it is added, so repeated uploads keep one subscription to the
+                    // static event, which closing the form removes.
+                    MonitorPage.PortFinished -= PortFinished;
                     MonitorPage.PortFinished += PortFinished;
                 }
             }

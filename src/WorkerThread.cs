@@ -71,10 +71,12 @@ namespace DeviceFirmwareUpdaterPC
             {
                 if (!Disposed)
                 {
-                    if (disposing)
+                    // A worker that was never created, or was cleared by StopWorker, has no thread.
+                    if (disposing && _worker != null)
                     {
                         _worker.Abort();
-                        _worker.Join();
+                        // An unstarted thread cannot be joined.
+                        if (_worker.IsAlive) _worker.Join();
                     }
                     Disposed = true;
                 }
@@ -114,7 +116,8 @@ namespace DeviceFirmwareUpdaterPC
             if (_worker != null)
             {
                 _worker.Abort();
-                _worker.Join();
+                // An unstarted thread cannot be joined.
+                if (_worker.IsAlive) _worker.Join();
                 _worker = null;
             }
         }

@@ -91,6 +91,8 @@ namespace DeviceFirmwareUpdaterPC.Tests
             Assert.Equal(data.Take(1024), first.ProgramData.Take(first.DataLength));
             Assert.Equal(1024, last.DataLength);
             Assert.Equal(data.Skip(1024), last.ProgramData.Take(476));
+            Assert.Equal(0x5A, last.ProgramData[1023]);
+            Assert.Equal(0, last.ProgramData[1024]);
             Assert.IsType<ProgramDataOkReply>(done);
             Assert.Equal(UploadResult.Passed, _properties.UploadResult);
             Assert.Equal("V2.3", _properties.FromBootCodeVersion);
@@ -140,6 +142,7 @@ namespace DeviceFirmwareUpdaterPC.Tests
             Assert.Equal(0x01008000u, restart.FlashLoadAddress);
             Assert.Equal(UploadState.Programming, _properties.CurState);
             Assert.Equal(data.Skip(0x4000).Take(1024), block.ProgramData.Take(1024));
+            Assert.Equal(0x4000u + 1024, _properties.ProgControl.SentProgDataSize);
 
             // 0x01005000 maps to 0x01001000, below the load address: refused, the address kept.
             _properties.ProgControl.CurProgAddr = 0x01005000;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using DeviceFirmwareUpdaterPC.Firmware;
 using DeviceFirmwareUpdaterPC.Utilities;
 using Xunit;
@@ -46,6 +47,26 @@ namespace DeviceFirmwareUpdaterPC.Tests
                 properties.CloseBinaryFileStream();
                 File.Delete(name);
                 File.Delete(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(name, ".fwb")));
+            }
+        }
+
+        [Fact]
+        public void BinaryImageIsOpenedAsItIs()
+        {
+            var image = new byte[] { 0x08, 0x00, 0x40, 0x00 }.Concat(HexImage.Data(64)).ToArray();
+            File.WriteAllBytes("G61_APP_V2.6.BIN", image);
+            var properties = new ManagerProperties { HexFilenameAndPath = "G61_APP_V2.6.BIN" };
+            try
+            {
+                Assert.True(properties.ConvertAndOpenBinaryFileStream());
+
+                Assert.Equal((uint)image.Length, properties.ProgControl.FileSizeB);
+                Assert.True(properties.IsValidBinaryFile());
+            }
+            finally
+            {
+                properties.CloseBinaryFileStream();
+                File.Delete("G61_APP_V2.6.BIN");
             }
         }
     }

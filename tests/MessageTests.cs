@@ -70,6 +70,18 @@ namespace DeviceFirmwareUpdaterPC.Tests
         }
 
         [Fact]
+        public void ProgramDataIsReadBackFromItsPayloadSegmentOnly()
+        {
+            var reply = new MoreProgramDataReply(new ProgramDataMoreCommand(new byte[0]), HexImage.Data(4), 4);
+            var frame = reply.Serialize();
+
+            var read = reply.Deserialize(new ArraySegment<byte>(frame, 3, 4));
+
+            Assert.Equal(HexImage.Data(4), read.ProgramData);
+            Assert.Equal(4, read.DataLength);
+        }
+
+        [Fact]
         public void PacketChecksumIsTheSixteenBitSumSentLowByteFirst()
         {
             var message = Enumerable.Repeat((byte)0xFF, 300).ToArray();

@@ -149,6 +149,21 @@ namespace DeviceFirmwareUpdaterPC.Tests
         }
 
         [Fact]
+        public void FileForAnotherLoadAddressEndsTheUploadBeforeAnyTransfer()
+        {
+            HexImage.Write("G61_APP_V2.7-COM22.HEX", 0x01004000, HexImage.Data(100));
+            using (var transmitter = new Transmitter(22, "--device-id G61 --firmware 2.3"))
+            {
+                var status = Upload(ModelType.G6, 22, "G61_APP_V2.7-COM22.HEX", "Failed to update the G6 to V2.7.");
+
+                Assert.Contains("Upload aborted. Invalid application load address!", status);
+                Assert.Contains("Firmware update failed!", status);
+                Assert.DoesNotContain("Exception", status);
+                Assert.False(File.Exists(transmitter.Received));
+            }
+        }
+
+        [Fact]
         public void FrameWhoseBytesPauseWithinTheReadTimeoutIsStillRead()
         {
             HexImage.Write("G61_APP_V2.7-COM18.HEX", 0x08004000, HexImage.Data(2000));
@@ -236,6 +251,14 @@ namespace DeviceFirmwareUpdaterPC.Tests
                 Assert.Contains("Error: Device not detected on COM16", status);
                 Assert.DoesNotContain(Constants.STARTNG_UPLOAD_MSG, status);
             }
+        }
+
+        [Fact]
+        public void PortThatIsGoneEndsTheUploadBeforeAnyTransfer()
+        {
+            var status = Upload(ModelType.G6, 23, "G61_APP_V2.7-COM23.HEX", "Device type check failed");
+
+            Assert.Contains("The port COM23 does not exist", status);
         }
     }
 }

@@ -63,11 +63,11 @@ namespace DeviceFirmwareUpdaterPC.Device
 					// The serial number is the text after the first ':' on the second line of the
 					// reply.
 					int indexPos = lines[1].IndexOf(':') + 1;
-					if (indexPos != -1)
+					if (indexPos != 0)
 					{
 						serialNumber = lines[1].Substring(indexPos).Trim();
 						indexPos = lines[3].IndexOf(':') + 1;
-						if (indexPos != -1)
+						if (indexPos != 0)
 						{
 							// The fourth line after its ':' must hold exactly two space-separated
 							// tokens, and the first is the firmware version. For example,

@@ -64,11 +64,11 @@ namespace DeviceFirmwareUpdaterPC.Device
 					// The serial number is the text after the first ':' on the second of six
 					// lines. The fourth line holds the version and one more token.
 					int indexPos = lines[1].IndexOf(':') + 1;
-					if (indexPos != -1)
+					if (indexPos != 0)
 					{
 						serialNumber = lines[1].Substring(indexPos).Trim();
 						indexPos = lines[3].IndexOf(':') + 1;
-						if (indexPos != -1)
+						if (indexPos != 0)
 						{
 							string[] tokens = lines[3].Substring(indexPos).Trim().Split(' ');
 

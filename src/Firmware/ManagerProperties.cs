@@ -188,9 +188,8 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                         // after that.
                         if ("TX312" == strFirmwareType)
                         {
-                            // Indices i+1 to i+3 are read, so i+3 must be a valid index; when i+3
-                            // equals Length the read throws and the catch clears the fields.
-                            if (i + 3 <= strFileRoot.Length)
+                            // Indices i+1 to i+3 are read, so i+3 must be a valid index.
+                            if (i + 3 < strFileRoot.Length)
                             {
                                 if (('A' == strFileRoot[i + 1])
                                     && ('P' == strFileRoot[i + 2])
@@ -484,6 +483,11 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 {
                     return false;
                 }
+            }
+            else
+            {
+                // A binary image needs no conversion, so the chosen image itself is opened.
+                this.BinaryFilenameAndPath = this.HexFilenameAndPath;
             }
 
             #endregion
@@ -814,6 +818,9 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                         throw new Exception("Wrong upload address read from the file");
                     }
 
+                    //Accumulate total read: 4 bytes of run address read
+                    ProgControl.TotalReadSize += iDataSize;
+
                     if (Code == FirmwareType.Boot)
                     {
                         //Choose the boot code load address and overwrite the original run address value
@@ -826,9 +833,6 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 ProgControl.IsReprogramming = true;
                 ProgControl.StartProgAddr = MiscUtils.ValueFromBytesInBigEndian(addrDynamic, 4);
                 ProgControl.CurProgAddr = ProgControl.StartProgAddr;
-
-                //Accumulate total read: 4 bytes of run address read
-                ProgControl.TotalReadSize += iDataSize;
             }
         }
 

@@ -60,5 +60,14 @@ namespace DeviceFirmwareUpdaterPC.Properties {
                 this["Path"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AdministratorPassword {
+            get {
+                return ((string)(this["AdministratorPassword"]));
+            }
+        }
     }
 }

@@ -28,9 +28,9 @@ namespace DeviceFirmwareUpdaterPC.Utilities
             }
         }
 
-        public IdleDetection Instance
+        public static IdleDetection Instance
         {
-            get { return _instance; }
+            get { return s_instance; }
         }
 
         #endregion
@@ -47,10 +47,9 @@ namespace DeviceFirmwareUpdaterPC.Utilities
         private event Timeout TimeoutEvent;
 
         /// <summary>
-        /// Creating an instance creates another in its field initializer, so construction recurses
-        /// without end.
+        /// The one instance, created when the class is first used.
         /// </summary>
-        private readonly IdleDetection _instance = new IdleDetection();
+        private static readonly IdleDetection s_instance = new IdleDetection();
 
         private IdleDetection()
         {
@@ -73,12 +72,16 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                 // timeout.
                 if (!_doRun) return;
 
-                DateTime scheduledPoint = _lastActivityTime.AddSeconds(180); // Use to be idle time setting
+                DateTime scheduledPoint;
+                lock (_lastActivityLock)
+                {
+                    scheduledPoint = _lastActivityTime.AddSeconds(180); // Use to be idle time setting
+                }
                 DateTime now = GetLocalTime();
                 if ((scheduledPoint < now))
                 {
-                    _instance.NotifyTimeout();
-                    _lastActivityTime = GetLocalTime();
+                    s_instance.NotifyTimeout();
+                    LastActivity = GetLocalTime();
                 }
 
                 Thread.Sleep(1000);
@@ -98,7 +101,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
 
         public void Resume()
         {
-            _lastActivityTime = GetLocalTime();
+            LastActivity = GetLocalTime();
             _wait.Set();
         }
 

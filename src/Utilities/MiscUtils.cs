@@ -33,8 +33,8 @@ namespace DeviceFirmwareUpdaterPC.Utilities
             int blockTransferDelayMs)
         {
             var bitTime = 1.0/baud*1000.0;
-            var nBytesPerSec = 8.0/bitTime*100.0;
-            var totalFileTransmitSec = (fileSizeB*8.0)/nBytesPerSec;
+            var nBytesPerSec = 1000.0/bitTime/totalBitsInWord;
+            var totalFileTransmitSec = fileSizeB/nBytesPerSec;
             var delay = blockTransferDelayMs/1000.0;
             // The block count uses integer division, so a partial final block adds no delay. The
             // result is cut to whole seconds.

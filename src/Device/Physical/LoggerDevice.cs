@@ -68,9 +68,8 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 	            {
 	                _bootstrapCommunicationThread.StopWorker();
 	            }
-	            // _protocol is created only in SetMessageHandlers, so disposing before that call
-	            // would dereference null.
-	            _protocol.Dispose();
+	            // _protocol is created only in SetMessageHandlers, so it is null before that call.
+	            _protocol?.Dispose();
 	        }
 
 	        _isDisposed = true;
@@ -131,12 +130,9 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 							}
 
 							bFirstMsg = true;
-							// OnAddError is invoked without a null check here, unlike the other
-							// events; with no subscriber this throws and the general catch ends
-							// the upload as Terminated.
-							_device.OnAddError.Invoke("Communications Established");
-							_device.OnAddError.Invoke(Environment.NewLine);
-							_device.OnAddError.Invoke("DO NOT POWER OFF TRANSMITTER UNTIL UPDATE COMPLETED!");
+							_device.OnAddError?.Invoke("Communications Established");
+							_device.OnAddError?.Invoke(Environment.NewLine);
+							_device.OnAddError?.Invoke("DO NOT POWER OFF TRANSMITTER UNTIL UPDATE COMPLETED!");
 						}
 						else
 						{
@@ -151,11 +147,11 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 									// a status line.
 									if (tries > 1)
 									{
-										_device.OnAddError.Invoke("Failed to receive the next message from device. Retry attempt #" + tries);
+										_device.OnAddError?.Invoke("Failed to receive the next message from device. Retry attempt #" + tries);
 									}
 									continue; 
 								}
-								_device.OnAddError.Invoke("Failed to receive the next message from device. Terminating communication");
+								_device.OnAddError?.Invoke("Failed to receive the next message from device. Terminating communication");
 								_device._managerProperties.CurState = UploadState.Idle;
 								_device._managerProperties.UploadResult = UploadResult.Timeout;
 								_device.OnFileUploadComplete?.Invoke();

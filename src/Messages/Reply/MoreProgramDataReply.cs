@@ -41,8 +41,8 @@ namespace DeviceFirmwareUpdaterPC.Messages.Reply
 
         internal MoreProgramDataReply Deserialize(ArraySegment<byte> payloadSegment)
         {
-            // Wraps the segment's entire backing array, ignoring Offset and Count.
-            return new MoreProgramDataReply(payloadSegment.Array);
+            // Copies the segment's Count bytes from its Offset.
+            return new MoreProgramDataReply(payloadSegment.ToArray());
         }
 
         private static int GetEncodingLength(byte[] programData)

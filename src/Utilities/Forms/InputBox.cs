@@ -55,6 +55,8 @@ namespace DeviceFirmwareUpdaterPC.Utilities.Forms
             form.Activate();
 
             value = textBox.Text;
+            // A closed modal form is not disposed by closing; this frees it and its controls.
+            form.Dispose();
             return dialogResult;
         }
     }
