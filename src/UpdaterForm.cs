@@ -165,7 +165,7 @@ namespace DeviceFirmwareUpdaterPC
                     //make the copy the source to load
                     context.HexFilenameAndPath = thePath + "\\" + theNewFilename;
 
-                    var convert = new UploadData(false, context);
+                    var uploadData = new UploadData(false, context);
                     // Each upload window runs on its own background thread with its own message
                     // loop, so the main form stays responsive; background threads end when the app
                     // exits.
@@ -174,7 +174,7 @@ namespace DeviceFirmwareUpdaterPC
                         IsBackground = true,
                         Name = "MonitorPage Thread - " + context.PortName + DateTime.Now
                     };
-                    _monitorThread.Start(convert);
+                    _monitorThread.Start(uploadData);
                     // Removed before it is added, so repeated uploads keep one subscription to the
                     // static event, which closing the form removes.
                     MonitorPage.PortFinished -= PortFinished;

@@ -243,13 +243,13 @@ namespace DeviceFirmwareUpdaterPC.Device
 						// an assignment command is named without its value. For example, "ID=42"
 						// gives "ID".
 						int pos = command.Length;
-						string command2 = "";
+						string commandName = "";
 						if (!string.IsNullOrEmpty(command))
 						{
 							pos = command.IndexOf('=');
-							command2 = command.Substring(0, pos < 1 ? command.Length : pos);
+							commandName = command.Substring(0, pos < 1 ? command.Length : pos);
 						}
-						AddError("G5 command " + command2 + " timeout: " + fromWhere);
+						AddError("G5 command " + commandName + " timeout: " + fromWhere);
 						_isNoError = false;
 					}
 

@@ -232,15 +232,15 @@ namespace DeviceFirmwareUpdaterPC.Device
 					if (_isNoError)
 					{
 						int pos = command.Length;
-						string command2 = "";
+						string commandName = "";
 						if (!string.IsNullOrEmpty(command))
 						{
 							// For the error text, only the part before '=' is kept. For example,
 							// "ID=42" gives "ID".
 							pos = command.IndexOf('=');
-							command2 = command.Substring(0, pos < 1 ? command.Length : pos);
+							commandName = command.Substring(0, pos < 1 ? command.Length : pos);
 						}
-						AddError("G5 command " + command2 + " timeout: " + fromWhere);
+						AddError("G5 command " + commandName + " timeout: " + fromWhere);
 						_isNoError = false;
 					}
 

@@ -37,22 +37,22 @@ namespace DeviceFirmwareUpdaterPC.Firmware
         /// <summary>
         /// Dictionary of device IDs to model types
         /// </summary>
-        public static readonly Dictionary<string, ModelType> SDeviceIdToModelTypeMap = new Dictionary<string, ModelType>();
+        public static readonly Dictionary<string, ModelType> DeviceIdToModelTypeMap = new Dictionary<string, ModelType>();
 
         /// <summary>
         /// Dictionary of device IDs and device types
         /// </summary>
-        public static readonly Dictionary<string, DeviceType> SDeviceIdToDeviceTypeMap = new Dictionary<string, DeviceType>();
+        public static readonly Dictionary<string, DeviceType> DeviceIdToDeviceTypeMap = new Dictionary<string, DeviceType>();
 
         /// <summary>
         /// Model types to device IDs
         /// </summary>
-        public static readonly Dictionary<ModelType, string> SModelTypeToDeviceIdMap = new Dictionary<ModelType, string>();
+        public static readonly Dictionary<ModelType, string> ModelTypeToDeviceIdMap = new Dictionary<ModelType, string>();
 
         /// <summary>
         /// Device types to model types
         /// </summary>
-        public static readonly Dictionary<DeviceType, List<ModelType>> SDeviceTypeToModelMap = new Dictionary<DeviceType, List<ModelType>>();
+        public static readonly Dictionary<DeviceType, List<ModelType>> DeviceTypeToModelMap = new Dictionary<DeviceType, List<ModelType>>();
 
         #endregion
 
@@ -102,19 +102,19 @@ namespace DeviceFirmwareUpdaterPC.Firmware
             s_goesModels.Add(ModelType.G6);
 
             //Device ID to device type map
-            SDeviceIdToDeviceTypeMap.Add("G5", DeviceType.GOES);
-            SDeviceIdToDeviceTypeMap.Add("G61", DeviceType.GOES);
+            DeviceIdToDeviceTypeMap.Add("G5", DeviceType.GOES);
+            DeviceIdToDeviceTypeMap.Add("G61", DeviceType.GOES);
 
             //Device to model map
-            SDeviceIdToModelTypeMap.Add("G5", ModelType.G5);
-            SDeviceIdToModelTypeMap.Add("G61", ModelType.G6);
+            DeviceIdToModelTypeMap.Add("G5", ModelType.G5);
+            DeviceIdToModelTypeMap.Add("G61", ModelType.G6);
 
             //Model to device ID map
-            SModelTypeToDeviceIdMap.Add(ModelType.G5, "G5");
-            SModelTypeToDeviceIdMap.Add(ModelType.G6, "G61");
+            ModelTypeToDeviceIdMap.Add(ModelType.G5, "G5");
+            ModelTypeToDeviceIdMap.Add(ModelType.G6, "G61");
 
             //Device type to model identifier map
-            SDeviceTypeToModelMap.Add(DeviceType.GOES, s_goesModels);
+            DeviceTypeToModelMap.Add(DeviceType.GOES, s_goesModels);
         }
 
 
@@ -179,12 +179,12 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 return String.Empty;
             }
 
-            if (!SModelTypeToDeviceIdMap.ContainsKey(modelType))
+            if (!ModelTypeToDeviceIdMap.ContainsKey(modelType))
             {
                 return String.Empty;
             }
 
-            return SModelTypeToDeviceIdMap[modelType];
+            return ModelTypeToDeviceIdMap[modelType];
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
         /// <returns></returns>
         public static List<ModelType> GetModels(DeviceType deviceType)
         {
-            if (!SDeviceTypeToModelMap.ContainsKey(deviceType))
+            if (!DeviceTypeToModelMap.ContainsKey(deviceType))
             {
                 // Returns null rather than an empty list for unknown types; callers must check for
                 // it.
@@ -202,7 +202,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
             }
 
             // Returns the shared list itself, so changes made by a caller affect the map.
-            return SDeviceTypeToModelMap[deviceType];
+            return DeviceTypeToModelMap[deviceType];
         }
 
         #endregion

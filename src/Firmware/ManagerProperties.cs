@@ -127,12 +127,12 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                     }
 
                     //For AirTalk, remote GOES ID
-                    var indx0 = strFileRoot.IndexOf("-COM");
-                    if (indx0 >= 0)
+                    var comIndex = strFileRoot.IndexOf("-COM");
+                    if (comIndex >= 0)
                     {
                         // Everything from the first "-COM" onward is dropped before splitting, so
                         // "G61_APP_1.2-COM3" parses like "G61_APP_1.2".
-                        strFileRoot = strFileRoot.Substring(0, indx0); //Note: No '-COM'
+                        strFileRoot = strFileRoot.Substring(0, comIndex); //Note: No '-COM'
                     }
 
                     //Now, the format is as follows:
@@ -540,12 +540,12 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 return DeviceType.Undefined;
             }
 
-            if (!Manager.SDeviceIdToDeviceTypeMap.ContainsKey(deviceIdStr))
+            if (!Manager.DeviceIdToDeviceTypeMap.ContainsKey(deviceIdStr))
             {
                 return DeviceType.Undefined;
             }
 
-            return Manager.SDeviceIdToDeviceTypeMap[deviceIdStr];
+            return Manager.DeviceIdToDeviceTypeMap[deviceIdStr];
         }
 
         private static ModelType GetModelType(string deviceIdStr)
@@ -555,12 +555,12 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 return ModelType.Undefined;
             }
 
-            if (!Manager.SDeviceIdToModelTypeMap.ContainsKey(deviceIdStr))
+            if (!Manager.DeviceIdToModelTypeMap.ContainsKey(deviceIdStr))
             {
                 return ModelType.Undefined;
             }
 
-            return Manager.SDeviceIdToModelTypeMap[deviceIdStr];
+            return Manager.DeviceIdToModelTypeMap[deviceIdStr];
         }
 
         /// <summary>

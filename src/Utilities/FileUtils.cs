@@ -145,8 +145,8 @@ namespace DeviceFirmwareUpdaterPC.Utilities
             {
                 if (File.Exists(filenameAndPath))
                 {
-                    var fi1 = new FileInfo(filenameAndPath);
-                    return(uint)(fi1.Length);
+                    var fileInfo = new FileInfo(filenameAndPath);
+                    return(uint)(fileInfo.Length);
                 }
                 return(0);
             }

@@ -28,7 +28,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
         public struct ProgSegmentRecord
         {
             public byte[]
-                Adddr,
+                Address,
                 Length,
                 Data;
         }
@@ -153,13 +153,13 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                         case ((int) RecordType.Data):
                             // Absolute address is the 16-bit record address plus the base set by
                             // the last extended address record.
-                            var tmp0 = (uint) (bAddress + SegmentAddress);
+                            var recordAddress = (uint) (bAddress + SegmentAddress);
                             FillerByte = 0xFF;
 
                             if (!FirstSegment)
                             {
-                                SegmentStart = tmp0;
-                                var segAddress = tmp0;
+                                SegmentStart = recordAddress;
+                                var segAddress = recordAddress;
                                 FirstSegment = true;
 
                                 // Enhanced output begins with a segment-count placeholder, the
@@ -179,11 +179,11 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                             }
 
                             // Normal output is one contiguous image, so gaps between records are
-                            // filled with 0xFF up to tmp0.
+                            // filled with 0xFF up to recordAddress.
                             if (protocol == ProtocolType.Standard)
                             {
-                                if (tmp0 > 0)
-                                    for (var j = SegmentStart; j < tmp0; j++) // fill address gaps
+                                if (recordAddress > 0)
+                                    for (var j = SegmentStart; j < recordAddress; j++) // fill address gaps
                                     {
                                         ++SegmentStart;
                                         ++FlashBytes;
@@ -195,15 +195,15 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                                 // In enhanced mode any forward jump in address closes the current
                                 // segment by patching its length, then opens a new one.
                                 // Overlapping or backward addresses continue the same segment.
-                                if (tmp0 > 0)
-                                    if (SegmentStart < tmp0)
+                                if (recordAddress > 0)
+                                    if (SegmentStart < recordAddress)
                                     {
                                         ++Segments;
                                         SetLengthField(binFileStream, (uint) SegmentSize);
-                                        SetProgramAddress(binFileStream, tmp0, 4);
+                                        SetProgramAddress(binFileStream, recordAddress, 4);
                                         ClearLengthField(binFileStream);
                                         SegmentSize = 0;
-                                        SegmentStart = tmp0;
+                                        SegmentStart = recordAddress;
                                     }
                             }
 
