@@ -95,7 +95,7 @@ namespace DeviceFirmwareUpdaterPC
 
             // Non-SDI devices receive the address to write from. After a reprogramming restart
             // this is the restart address.
-            return _managerProperties.SelectedDeviceType == DeviceType.SDI ? (IFirmwareReply)new StartUploadSdiReply() : (IFirmwareReply)new StartUploadReply(command, _managerProperties.ProgControl.CurProgAddr);
+            return _managerProperties.SelectedDeviceType == DeviceType.SDI ? (IFirmwareReply)new StartUploadSdiReply() : new StartUploadReply(command, _managerProperties.ProgControl.CurProgAddr);
         }
 
         private IFirmwareReply OnUnknownCommand(IFirmwareCommand command)

@@ -112,7 +112,7 @@ namespace DeviceFirmwareUpdaterPC
             Properties.Settings.Default.Path = txtFile.Text;
             // Unsubscribes the handler that each upload adds to the static event, so the closed
             // form is not kept alive or called back.
-            MonitorPage.PortFinished -= new PortFinishedHandler(PortFinished);
+            MonitorPage.PortFinished -= PortFinished;
             Properties.Settings.Default.Save();
         }
 

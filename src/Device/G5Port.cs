@@ -214,7 +214,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 							// command. GetDeviceInformation relies on that when it tests
 							// StartsWith("VER").
 							c = (char)ReadByte();
-							sbReply.Append((char)c);
+							sbReply.Append(c);
 						}
 						while (c != '>');
 					}

@@ -207,7 +207,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 							// Reads until the '>' prompt, so the reply includes the echoed
 							// command, which GetDeviceInformation checks with StartsWith("VER").
 							c = (char)ReadByte();
-							sbReply.Append((char)c);
+							sbReply.Append(c);
 						}
 						while (c != '>');
 					}

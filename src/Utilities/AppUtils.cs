@@ -81,8 +81,8 @@ namespace DeviceFirmwareUpdaterPC.Utilities
         /// </summary>
         public DateTime GetAssemblyBuildDate()
         {
-            object[] modules = Assembly.GetExecutingAssembly().GetModules();
-            return (modules.Length < 1) ? new DateTime() : File.GetLastWriteTime(((Module)modules[0]).FullyQualifiedName);
+            Module[] modules = Assembly.GetExecutingAssembly().GetModules();
+            return (modules.Length < 1) ? new DateTime() : File.GetLastWriteTime(modules[0].FullyQualifiedName);
         }
 
         /// <summary>

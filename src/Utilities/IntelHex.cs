@@ -100,19 +100,19 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                         return false;
 
                     var DataLength =
-                        (byte) Ascii2Hex(MemBuf[1], MemBuf[2]); // byte count (2 hex digit, 1 byte in upload record)
+                        Ascii2Hex(MemBuf[1], MemBuf[2]); // byte count (2 hex digit, 1 byte in upload record)
                     var ChkSum = DataLength; // Add to check sum
 
-                    var Tmp = (byte) Ascii2Hex(MemBuf[3], MemBuf[4]); // address1 (4 hex digit, 2 bytes in upload record)
+                    var Tmp = Ascii2Hex(MemBuf[3], MemBuf[4]); // address1 (4 hex digit, 2 bytes in upload record)
                     uint bAddress = Tmp;
                     bAddress <<= 8;
                     ChkSum += Tmp;
 
-                    Tmp = (byte) Ascii2Hex(MemBuf[5], MemBuf[6]); // address2
+                    Tmp = Ascii2Hex(MemBuf[5], MemBuf[6]); // address2
                     bAddress += Tmp;
                     ChkSum += Tmp;
 
-                    Tmp = (byte) Ascii2Hex(MemBuf[7], MemBuf[8]); // record type	2 hex digit, 1 byte in upload record)
+                    Tmp = Ascii2Hex(MemBuf[7], MemBuf[8]); // record type	2 hex digit, 1 byte in upload record)
                     var recordType = (ushort) Tmp;
                     ChkSum += Tmp;
 
@@ -122,7 +122,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                         for (ushort i = 0; i < DataLength; i++)
                         {
                             if (FileUtils.FileRead(intelFileStream, ref MemBuf, 0, 2) != 2) return false;
-                            Tmp = (byte) Ascii2Hex(MemBuf[0], MemBuf[1]);
+                            Tmp = Ascii2Hex(MemBuf[0], MemBuf[1]);
                             ChkSum += Tmp;
                         }
 
@@ -153,13 +153,12 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                         case ((int) RecordType.Data):
                             // Absolute address is the 16-bit record address plus the base set by
                             // the last extended address record.
-                            var recordAddress = (uint) (bAddress + SegmentAddress);
+                            var recordAddress = bAddress + SegmentAddress;
                             FillerByte = 0xFF;
 
                             if (!FirstSegment)
                             {
                                 SegmentStart = recordAddress;
-                                var segAddress = recordAddress;
                                 FirstSegment = true;
 
                                 // Enhanced output begins with a segment-count placeholder, the
@@ -168,13 +167,13 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                                 {
                                     Segments = 1;
                                     SetSegmentNumber(binFileStream, Segments);
-                                    SetProgramAddress(binFileStream, segAddress, 4);
+                                    SetProgramAddress(binFileStream, recordAddress, 4);
                                     ClearLengthField(binFileStream);
                                     SegmentSize = 0;
                                 }
                                 else
                                 {
-                                    SetProgramAddress(binFileStream, segAddress, 4);
+                                    SetProgramAddress(binFileStream, recordAddress, 4);
                                 }
                             }
 
@@ -212,7 +211,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                                 {
                                     ++SegmentStart;
                                     FileUtils.FileRead(intelFileStream, ref MemBuf, 0, 2);
-                                    FillerByte = (byte) Ascii2Hex(MemBuf[0], MemBuf[1]);
+                                    FillerByte = Ascii2Hex(MemBuf[0], MemBuf[1]);
                                     ++FlashBytes;
                                     // Adds one for each byte, because FillerByte is a byte.
                                     SegmentSize += Marshal.SizeOf(FillerByte);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using DeviceFirmwareUpdaterPC.Firmware;
@@ -250,8 +249,6 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
                     // we need to read it and do nothing with it
                     for (var i = 0; i < currentWrite; i++)
                         readBytes[i] = ReadByte(100);
-
-                    var equal = readBytes.SequenceEqual(data);
                 }
 
                 byteOffset += currentWrite;
@@ -324,10 +321,8 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
         {
             // One start bit and one stop bit are used for each character (data byte).
             // Time = 1 s / (baud rate / (10 bits * bytes to be read/written)
-            int baudRate = _serialPort.BaudRate;
             // The multiplication comes before the division so integer arithmetic keeps precision.
-            int calculatedTime = 10 * bytesToReadWrite * 1000 / baudRate;
-            return calculatedTime;
+            return 10 * bytesToReadWrite * 1000 / _serialPort.BaudRate;
         }
 
 #endregion Protocol Support

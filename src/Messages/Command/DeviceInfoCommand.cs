@@ -48,8 +48,7 @@ namespace DeviceFirmwareUpdaterPC.Messages.Command
         /// </summary>
         private static int GetEncodingLength(DeviceInfoRecord record)
         {
-            int encodingLength = 3;
-            return encodingLength;
+            return 3;
         }
 
         public override string ToString()
