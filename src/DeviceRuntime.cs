@@ -337,7 +337,7 @@ namespace DeviceFirmwareUpdaterPC
                 // previous one.
                 _managerProperties.ProgControl.CurProgDataSize = (ushort) (_managerProperties.SelectedDeviceType == DeviceType.AirTalk
                     ? _managerProperties.ProgControl.MaxProgDataSize
-                    : 1024);
+                    : Constants.GOES_MAX_PROG_DATA_SIZE);
 
                 if (!_managerProperties.ProgControl.IsStartOfSegment)
                 {
@@ -387,7 +387,7 @@ namespace DeviceFirmwareUpdaterPC
         {
             _managerProperties = Manager.Instance.GetProperties(_portNum);
             IFirmwareReply reply;
-            var buf = new byte[Convert.ToInt32(8192.0 + 2.0) + 1];
+            var buf = new byte[Convert.ToInt32(Constants.MAX_PACKET_SIZE) + 1];
 
             if (command.Kind == CommandKind.MoreProgramData)
             {
@@ -474,7 +474,7 @@ namespace DeviceFirmwareUpdaterPC
             var validReprogAddr = true;
             // This is unsigned arithmetic. An address below 0x01000000 wraps to a very large value
             // and ends in the final else, so it is rejected rather than mapped.
-            var relativeAddr = currProgAddress - 0x01000000;
+            var relativeAddr = currProgAddress - Constants.BASE_OFFSET_ADDRESS;
 
             // Progress below relative 0x4000 has no restart point, so the whole reprogramming
             // request fails.

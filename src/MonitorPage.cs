@@ -162,7 +162,7 @@ namespace DeviceFirmwareUpdaterPC
             // ".fwb". For example, "C:\data\fw.hex" becomes "fw.fwb", which is then looked up in
             // the temp folder.
             string file = UploadData.TheContext.HexFilenameAndPath.Substring(UploadData.TheContext.HexFilenameAndPath.LastIndexOf(@"\") + 1);
-            file = file.Replace(file.Substring(file.LastIndexOf(".")), ".fwb");
+            file = file.Replace(file.Substring(file.LastIndexOf(".")), Constants.BINARY_FILE_EXTENSION);
 
             // The binary stream must be closed before the deletes below, or the files may still be
             // held open.
@@ -174,8 +174,7 @@ namespace DeviceFirmwareUpdaterPC
             }
             catch (Exception)
             {
-                string tempFileMsg = @"An error occured while deleting temp files";
-                MessageBox.Show(tempFileMsg);
+                MessageBox.Show(Constants.FILE_DELETE_ERROR);
             }
         }
         private void AddError(string error)

@@ -165,7 +165,7 @@ namespace DeviceFirmwareUpdaterPC
                     //make the copy the source to load
                     context.HexFilenameAndPath = thePath + "\\" + theNewFilename;
 
-                    var uploadData = new UploadData(false, context);
+                    var uploadData = new UploadData(_ignoreVersion, context);
                     // Each upload window runs on its own background thread with its own message
                     // loop, so the main form stays responsive; background threads end when the app
                     // exits.

@@ -23,12 +23,12 @@ namespace DeviceFirmwareUpdaterPC.Device
 		/// <summary>
 		/// Initializes a new instance of the <see cref="G6Port"/> class.
 		/// </summary>
-		public G6Port(int portNum) : base(portNum, new SerialSettings("COM" + portNum, 9600)) { }
+		public G6Port(int portNum) : base(portNum, new SerialSettings("COM" + portNum, Constants.GOES_BAUD_RATE)) { }
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="G6Port"/> class.
 		/// </summary>
-		public G6Port(int portNum, bool updateFirmware) : base(portNum, new SerialSettings("COM" + portNum, 9600), updateFirmware) { }
+		public G6Port(int portNum, bool updateFirmware) : base(portNum, new SerialSettings("COM" + portNum, Constants.GOES_BAUD_RATE), updateFirmware) { }
 		#endregion
 
 		#region Public methods
@@ -82,7 +82,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 					}
 				}
 
-				AddError("GetFirmwareVersion(): GOES parse error: " + CleanReply(reply));
+				AddError(Constants.GOES_PARSE_ERROR + CleanReply(reply));
 				return false;
 			}
 			// The boot loader answered without a usable VER reply, so the serial number comes from
@@ -133,7 +133,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 			byte[] cr = Encoding.ASCII.GetBytes("\r");
 			byte[] b = new byte[1];
 			StringBuilder sbReply = new StringBuilder(1000);
-			string fromWhere = "Unknown error";
+			string fromWhere = Constants.UNKNOWN_ERROR;
 			bootCodeVersion = string.Empty;
 
 			// This only probes the lock for one second to decide whether to tell the user they are
@@ -168,10 +168,10 @@ namespace DeviceFirmwareUpdaterPC.Device
 					bool hasBootCodeVersion = false;
 					// The loop gives up once attempt reaches 3. A boot code version found on an
 					// earlier pass is passed back in so that the banner is not awaited again.
-					while (!IsPromptReady(hasBootCodeVersion, 3, ref attempt, ref bootCodeVersion))//while not ready
+					while (!IsPromptReady(hasBootCodeVersion, Constants.MAX_RETRIES, ref attempt, ref bootCodeVersion))//while not ready
 					{
 						Thread.Sleep(30);
-						if (attempt >= 3)
+						if (attempt >= Constants.MAX_RETRIES)
 						{
 							reply = null;
 							return;
@@ -190,12 +190,12 @@ namespace DeviceFirmwareUpdaterPC.Device
 					foreach (char ch in command)
 					{
 						b[0] = (byte)ch;
-						fromWhere = "Error writing data to GOES";
+						fromWhere = Constants.GOES_WRITE_FAILED;
 						Write(b, 0, 1);
 					}
 
 					Thread.Sleep(100);
-					fromWhere = "Error sending data to GOES";
+					fromWhere = Constants.GOES_SEND_FAILED;
 					Write(cr, 0, cr.Length);
 					try
 					{
@@ -203,7 +203,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 						char c;
 						do
 						{
-							fromWhere = "Error waiting on reply from GOES";
+							fromWhere = Constants.GOES_NO_REPLY;
 							// Reads until the '>' prompt, so the reply includes the echoed
 							// command, which GetDeviceInformation checks with StartsWith("VER").
 							c = (char)ReadByte();
@@ -250,7 +250,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 				{
 					if (_isNoError)
 					{
-						AddError("Attempted to access closed port: ");
+						AddError(Constants.ACCESS_CLOSED_PORT_FAILED);
 						_isNoError = false;
 					}
 					reply = null;
@@ -291,7 +291,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 			{
 				try
 				{
-					DateTime timeout = DateTime.Now.AddSeconds(15);
+					DateTime timeout = DateTime.Now.AddSeconds(Constants.MAX_WAIT_FOR_WAKEUP_TIME_SEC);
 					while (!hasBootCodeVersion)
 					{
 						try
@@ -304,7 +304,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 								// re-checks the deadline.
 								reply += (char)ReadByte();
 							}
-							while (!reply.Contains("boot code version: ") || !reply.Substring(reply.IndexOf("boot code version: ")).Contains("\r\n"));
+							while (!reply.Contains(Constants.BOOT_CODE_VERSION_STR) || !reply.Substring(reply.IndexOf(Constants.BOOT_CODE_VERSION_STR)).Contains("\r\n"));
 
 							Thread.CurrentThread.Priority = ThreadPriority.Normal;
 
@@ -312,12 +312,12 @@ namespace DeviceFirmwareUpdaterPC.Device
 							if (!string.IsNullOrEmpty(bootCodeVersion))
 							{
 								hasBootCodeVersion = true;
-								UpdateStatus("GOES transmitter detected with boot code version : " + bootCodeVersion);
+								UpdateStatus(Constants.GOES_RUNNING + bootCodeVersion);
 								attempt = 1;
 							}
 							else
 							{
-								AddError("No boot code version detected. Attempt " + attempt + " of " + maxRetries);
+								AddError(Constants.GOES_NO_BOOTLOADER + "Attempt " + attempt + " of " + maxRetries);
 								return false;
 							}
 							break;
@@ -326,7 +326,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 
 						if (DateTime.Now >= timeout)
 						{
-							AddError("No boot code version detected. Attempt " + attempt + " of " + maxRetries);
+							AddError(Constants.GOES_NO_BOOTLOADER + "Attempt " + attempt + " of " + maxRetries);
 							return false;
 						}
 					}
@@ -354,11 +354,11 @@ namespace DeviceFirmwareUpdaterPC.Device
 						catch { }
 					} while (!(DateTime.Now >= timeout));
 
-					AddError("GOES application is NOT running. Attempt " + attempt + " of " + maxRetries);
+					AddError(Constants.GOES_NOT_RUNNING + "Attempt " + attempt + " of " + maxRetries);
 				}
 				catch (Exception)
 				{
-					AddError("GOES application is NOT running. Attempt " + attempt + " of " + maxRetries);
+					AddError(Constants.GOES_NOT_RUNNING + "Attempt " + attempt + " of " + maxRetries);
 				}
 				finally
 				{
@@ -378,10 +378,10 @@ namespace DeviceFirmwareUpdaterPC.Device
 			// The text is lowercased before searching, so the returned version is always
 			// lowercase. Exactly 3 characters after the marker are taken.
 			reply = reply.ToLower();
-			int pos = reply.IndexOf("boot code version: ");
+			int pos = reply.IndexOf(Constants.BOOT_CODE_VERSION_STR);
 			if (pos != -1)
 			{
-				return reply.Substring(pos + "boot code version: ".Length, 3);
+				return reply.Substring(pos + Constants.BOOT_CODE_VERSION_STR.Length, 3);
 			}
 			return string.Empty;
 		}

@@ -186,7 +186,7 @@ namespace DeviceFirmwareUpdaterPC.Device
 		{
 			if (on)
 			{
-				UpdateStatus(Environment.NewLine + "*** POWER CYCLE THE DEVICE. ***" + Environment.NewLine);
+				UpdateStatus(Environment.NewLine + Constants.RESTART_DEVICE + Environment.NewLine);
 			}
 		}
 		#endregion

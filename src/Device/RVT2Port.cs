@@ -13,7 +13,7 @@ namespace DeviceFirmwareUpdaterPC.Device
         /// <summary>
         /// Initializes a new instance of the <see cref="T:RVT2Port"/> class.
         /// </summary>
-        public RVT2Port(int portNum) : base(portNum, new SerialSettings("COM" + portNum, 115200)) { }
+        public RVT2Port(int portNum) : base(portNum, new SerialSettings("COM" + portNum, Constants.RVT2_BAUD_RATE)) { }
 
         #endregion
     }

@@ -12,7 +12,7 @@ namespace DeviceFirmwareUpdaterPC.Device
         /// <summary>
         /// Initializes a new instance of the <see cref="T:SDIPort"/> class.
         /// </summary>
-        public SDIPort(int portNum) : base(portNum,new SerialSettings("COM" + portNum, 4800)) { }
+        public SDIPort(int portNum) : base(portNum,new SerialSettings("COM" + portNum, Constants.SDI_BAUD_RATE)) { }
 
         #endregion
     }

@@ -125,7 +125,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
         ~Manager()
         {
             //Remove generated binary files from the Temp folder.
-            var arrFiles = Directory.GetFiles(Path.GetTempPath(), "*.fwb");
+            var arrFiles = Directory.GetFiles(Path.GetTempPath(), "*" + Constants.BINARY_FILE_EXTENSION);
 
             foreach (var file in arrFiles)
             {
@@ -156,7 +156,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
             }
         }
 
-        private readonly ManagerProperties[] _properties = new ManagerProperties[256];
+        private readonly ManagerProperties[] _properties = new ManagerProperties[Constants.MAX_WINDOWS_COMPORTS];
 
         /// <summary>
         /// Get array of available device types

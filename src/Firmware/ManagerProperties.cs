@@ -113,7 +113,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                     }
 
                     //Change extension: HEX/Image --> FWB
-                    var strBinaryFilename = Path.ChangeExtension(strFileName, ".fwb");
+                    var strBinaryFilename = Path.ChangeExtension(strFileName, Constants.BINARY_FILE_EXTENSION);
 
                     //Path + name + extension
                     BinaryFilenameAndPath = Path.GetTempPath() + strBinaryFilename;
@@ -473,7 +473,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
             #region Convert from Intel Hex to Binary
 
             //Conversion from Intel Hex to Binary
-            if (Path.GetExtension(this.HexFilenameAndPath) != ".BIN")
+            if (Path.GetExtension(this.HexFilenameAndPath) != Constants.TRUE_BINARY_FILE_EXTENSION)
             {
                 // Images whose extension is ".BIN" are not converted; this comparison relies on
                 // the setter having upper-cased the path.
@@ -650,7 +650,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 case FirmwareType.Boot:
                     if (this.SelectedDeviceType == DeviceType.AirTalk)
                     {
-                        if (0x00400000u != retAddr)
+                        if (Constants.RVT2_BOOT_START_ADDR != retAddr)
                         {
                             strMsg = "Upload aborted. Invalid AirTalk boot code load address!";
                             bRetVal = false;
@@ -658,12 +658,12 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                     }
                     else //non AirTalk
                     {
-                        var bootAddr = 0x01000000u;
+                        uint bootAddr = Constants.NORMAL_BOOT_START_ADDR;
                         // G6 models load at 0x08000000; other non-AirTalk devices load at
                         // 0x01000000. Application images sit 0x4000 above each of these.
                         if (this.SelectedModelType == ModelType.G6)
                         {
-                            bootAddr = 0x08000000u;
+                            bootAddr = Constants.G6_BOOT_START_ADDR;
                         }
 
                         if (bootAddr != retAddr)
@@ -677,7 +677,7 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                 case FirmwareType.App:
                     if (this.SelectedDeviceType == DeviceType.AirTalk)
                     {
-                        if (0x00404000u != retAddr)
+                        if (Constants.RVT2_APP_START_ADDR != retAddr)
                         {
                             strMsg = "Upload aborted. Invalid AirTalk application load address!";
                             bRetVal = false;
@@ -685,10 +685,10 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                     }
                     else //non AirTalk
                     {
-                        var appAddr = 0x01004000u;
+                        uint appAddr = Constants.NORMAL_APP_START_ADDR;
                         if (this.SelectedModelType == ModelType.G6)
                         {
-                            appAddr = 0x08004000u;
+                            appAddr = Constants.G6_APP_START_ADDR;
                         }
 
                         if (appAddr != retAddr)
@@ -825,8 +825,8 @@ namespace DeviceFirmwareUpdaterPC.Firmware
                     {
                         //Choose the boot code load address and overwrite the original run address value
                         addrDynamic = SelectedDeviceType == DeviceType.AirTalk
-                            ? 0x00400000u.ToBigEndianBytes(4)
-                            : 0x01000000u.ToBigEndianBytes(4);
+                            ? ((uint)Constants.RVT2_BOOT_START_ADDR).ToBigEndianBytes(4)
+                            : ((uint)Constants.NORMAL_BOOT_START_ADDR).ToBigEndianBytes(4);
                     }
                 }
 

@@ -18,9 +18,9 @@ namespace DeviceFirmwareUpdaterPC.Messages
         public byte[] Serialize()
         {
             // For example, a 6-byte payload gives a 9-byte message.
-            var result = new byte[3 + DataLength];
-            SerializeHeader(new ArraySegment<byte>(result, 0, 3));
-            SerializePayload(new ArraySegment<byte>(result, 3, DataLength));
+            var result = new byte[Constants.FIRMWARE_MESSAGE_HEADER_LENGTH + DataLength];
+            SerializeHeader(new ArraySegment<byte>(result, 0, Constants.FIRMWARE_MESSAGE_HEADER_LENGTH));
+            SerializePayload(new ArraySegment<byte>(result, Constants.FIRMWARE_MESSAGE_HEADER_LENGTH, DataLength));
             return result;
         }
 

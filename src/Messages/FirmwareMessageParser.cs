@@ -18,7 +18,7 @@ namespace DeviceFirmwareUpdaterPC.Messages
 
         private static Header ParseHeader(byte[] serializedMessage)
         {
-            if (serializedMessage.Length < 3)
+            if (serializedMessage.Length < Constants.FIRMWARE_MESSAGE_HEADER_LENGTH)
                 throw new ArgumentException();
 
             var rawType = serializedMessage[0];
@@ -37,9 +37,9 @@ namespace DeviceFirmwareUpdaterPC.Messages
             var header = ParseHeader(serializedMessage);
             // The buffer must hold exactly the header plus the declared payload. Short or trailing
             // bytes are rejected.
-            if (serializedMessage.Length != 3 + header.DataLength)
+            if (serializedMessage.Length != Constants.FIRMWARE_MESSAGE_HEADER_LENGTH + header.DataLength)
                 throw new ArgumentException();
-            var payload = new ArraySegment<byte>(serializedMessage, 3, serializedMessage.Length - 3);
+            var payload = new ArraySegment<byte>(serializedMessage, Constants.FIRMWARE_MESSAGE_HEADER_LENGTH, serializedMessage.Length - Constants.FIRMWARE_MESSAGE_HEADER_LENGTH);
             // Any kind not listed here throws ArgumentException.
             switch (header.Type)
             {

@@ -75,7 +75,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                 DateTime scheduledPoint;
                 lock (_lastActivityLock)
                 {
-                    scheduledPoint = _lastActivityTime.AddSeconds(180); // Use to be idle time setting
+                    scheduledPoint = _lastActivityTime.AddSeconds(Constants.MAX_IDLE_SECONDS); // Use to be idle time setting
                 }
                 DateTime now = GetLocalTime();
                 if ((scheduledPoint < now))
@@ -84,7 +84,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                     LastActivity = GetLocalTime();
                 }
 
-                Thread.Sleep(1000);
+                Thread.Sleep(Constants.CHECK_IDLE_TIME_INTERVAL_SECONDS * 1000);
             }
         }
 

@@ -91,12 +91,12 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                 {
                     // Sized to hold the largest single read, which is 2 * DataLength + 4
                     // characters for an address record.
-                    var MemBuf = new byte[100];
+                    var MemBuf = new byte[Constants.INTEL_HEX_MAX_LINE_LEN];
                     // Reads the nine-character record prefix: the colon, byte count, 16-bit
                     // address and record type.
-                    FileUtils.FileRead(intelFileStream, ref MemBuf, 0, 9);
+                    FileUtils.FileRead(intelFileStream, ref MemBuf, 0, Constants.INTEL_HEX_HEADER_LEN);
 
-                    if (MemBuf[0] != ':') // start code
+                    if (MemBuf[0] != Constants.INTEL_HEX_START_OF_RECORD) // start code
                         return false;
 
                     var DataLength =
@@ -154,7 +154,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                             // Absolute address is the 16-bit record address plus the base set by
                             // the last extended address record.
                             var recordAddress = bAddress + SegmentAddress;
-                            FillerByte = 0xFF;
+                            FillerByte = Constants.PROG_FILL_CHAR;
 
                             if (!FirstSegment)
                             {
@@ -167,13 +167,13 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                                 {
                                     Segments = 1;
                                     SetSegmentNumber(binFileStream, Segments);
-                                    SetProgramAddress(binFileStream, recordAddress, 4);
+                                    SetProgramAddress(binFileStream, recordAddress, Constants.UPLOAD_ADDRESS_SIZE);
                                     ClearLengthField(binFileStream);
                                     SegmentSize = 0;
                                 }
                                 else
                                 {
-                                    SetProgramAddress(binFileStream, recordAddress, 4);
+                                    SetProgramAddress(binFileStream, recordAddress, Constants.UPLOAD_ADDRESS_SIZE);
                                 }
                             }
 
@@ -199,7 +199,7 @@ namespace DeviceFirmwareUpdaterPC.Utilities
                                     {
                                         ++Segments;
                                         SetLengthField(binFileStream, (uint) SegmentSize);
-                                        SetProgramAddress(binFileStream, recordAddress, 4);
+                                        SetProgramAddress(binFileStream, recordAddress, Constants.UPLOAD_ADDRESS_SIZE);
                                         ClearLengthField(binFileStream);
                                         SegmentSize = 0;
                                         SegmentStart = recordAddress;

@@ -110,7 +110,7 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 				//This needs to be a little longer than the bootstrap site
 				// for some reason.  If not it times out.  Because the bootstrap site reports an actual progress
 				// it doesn't time out.
-				_device._protocol.Start(3000);
+				_device._protocol.Start(Constants.PORT_OFF_WAIT_TIME_MS);
 
 				Cursor.Current = Cursors.Default;
 				
@@ -124,24 +124,24 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 						if (!bFirstMsg)
 						{
 							// Wait until we receive a 'StartUpload' Command Message from the device
-							while (!_device._protocol.WasStartUploadCommandReceived(5000, 30, out cmd))
+							while (!_device._protocol.WasStartUploadCommandReceived(Constants.MAX_WAIT_FOR_UPLOAD_COMMAND_MS, Constants.MAX_WAIT_FOR_COMMAND_BYTE_MS, out cmd))
 							{
 								// do nothing
 							}
 
 							bFirstMsg = true;
-							_device.OnAddError?.Invoke("Communications Established");
+							_device.OnAddError?.Invoke(Constants.COMMUNICATIONS_ESTABLISHED);
 							_device.OnAddError?.Invoke(Environment.NewLine);
-							_device.OnAddError?.Invoke("DO NOT POWER OFF TRANSMITTER UNTIL UPDATE COMPLETED!");
+							_device.OnAddError?.Invoke(Constants.DO_NOT_POWER_OFF);
 						}
 						else
 						{
-							if (!_device._protocol.WasCommandReceived(1000, 30, out cmd))
+							if (!_device._protocol.WasCommandReceived(Constants.MAX_WAIT_FOR_COMMAND_MS, Constants.MAX_WAIT_FOR_COMMAND_BYTE_MS, out cmd))
 							{
 								// tries is checked then incremented, so a miss is retried while it
 								// was 0, 1 or 2: three silent or reported retries, and the fourth
 								// consecutive miss ends the session with a timeout.
-								if (tries++ < 3)
+								if (tries++ < Constants.MAX_RETRIES)
 								{
 									// The first retry is not reported; only retries #2 and #3 add
 									// a status line.

@@ -73,7 +73,7 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
             var usChk = ComputeChecksum(bytePacket);
             var iChkLength = bytePacket.Length - 2;
             if(iChkLength < 3)
-                throw new PacketFormatException("Invalid packet length - too small");
+                throw new PacketFormatException(Constants.INVALID_PACKET_LENGTH_SMALL);
 
             var byteChk = BitConverter.GetBytes(usChk);
             Array.Copy(byteChk, 0, bytePacket, iChkLength, byteChk.Length);
@@ -141,7 +141,7 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
 
             if (iDataLength < 0)
             {
-                throw new PacketFormatException(string.Format("Invalid packet length: {0}, expected {1} or more",
+                throw new PacketFormatException(string.Format(Constants.INVALID_PACKET_LENGTH,
                     byteMessage.Length,
                     byteMessage.Length + 2)); 
             }
@@ -183,7 +183,7 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
             if (packetLength < 3)
             {
                 throw new PacketFormatException(string.Format(
-                    @"Invalid packet length: {0}, expected {1} or more",
+                    Constants.INVALID_PACKET_LENGTH,
                     packetLength, 3));                 
             }            
         }

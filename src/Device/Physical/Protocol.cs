@@ -276,9 +276,9 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
             _readBlockTimeout = CalculateTransferTime(_readBlockSize);
             // The one-second floor covers small blocks or high baud rates, where the computed time
             // is near zero.
-            if (_readBlockTimeout < 1000)
+            if (_readBlockTimeout < Constants.MIN_READ_BLOCK_TIMEOUT)
             {
-                _readBlockTimeout = 1000 ;
+                _readBlockTimeout = Constants.MIN_READ_BLOCK_TIMEOUT;
             }
             else
             {
@@ -413,8 +413,8 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
             }
 
             // The two trailing bytes stay zero when checksums are disabled.
-            packet = new byte[3 + length + 2];
-            int totalLengthBytes = 3;
+            packet = new byte[Constants.FIRMWARE_MESSAGE_HEADER_LENGTH + length + Constants.CHECKSUM_FIELD_SIZE];
+            int totalLengthBytes = Constants.FIRMWARE_MESSAGE_HEADER_LENGTH;
             packet[0] = byteCommand;
             packet[1] = byteLow;
             packet[2] = byteHigh;

@@ -37,7 +37,7 @@ namespace DeviceFirmwareUpdaterPC.Messages.Command
 
         private static int GetEncodingLength(BootPasswordRecord record)
         {            
-            return 6;
+            return Constants.BOOT_REPLY_ENCODING_LENGTH;
         }
 
         public override string ToString()

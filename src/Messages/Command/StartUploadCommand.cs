@@ -69,9 +69,9 @@ namespace DeviceFirmwareUpdaterPC.Messages.Command
                 managerProperties.ProgControl.MaxProgDataSize = 0x400;
                 // A limit of 8194 can never be exceeded by 0x400; the check mirrors the one on the
                 // other path.
-                if (managerProperties.ProgControl.MaxProgDataSize > 8194d)
+                if (managerProperties.ProgControl.MaxProgDataSize > Constants.MAX_PACKET_SIZE)
                 {
-                    throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + 8194d);
+                    throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + Constants.MAX_PACKET_SIZE);
                 }
                 return new StartUploadCommand();
             }
@@ -97,9 +97,9 @@ namespace DeviceFirmwareUpdaterPC.Messages.Command
             // device types use 0x400.
             ushort maxProgDataSize = (managerProperties.SelectedDeviceType == DeviceType.AirTalk) ? (ushort)(maxFrameLength - 5) : (ushort)0x400;
             managerProperties.ProgControl.MaxProgDataSize = maxProgDataSize;
-            if (managerProperties.ProgControl.MaxProgDataSize > 8194d)
+            if (managerProperties.ProgControl.MaxProgDataSize > Constants.MAX_PACKET_SIZE)
             {
-                throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + 8194d);
+                throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + Constants.MAX_PACKET_SIZE);
             }
             // The device id must not be empty, because StartUploadRecord reads its last byte.
             return new StartUploadCommand(new StartUploadRecord(version, revision, maxFrameLength, isBootCodeUpgradable, deviceId));

@@ -68,9 +68,9 @@ namespace DeviceFirmwareUpdaterPC.Messages.Command
             // value below 5 wraps around and trips the 8194 limit.
             ushort maxProgDataSize = (ushort)(maxFrameLength - 5);                        
             managerProperties.ProgControl.MaxProgDataSize = maxProgDataSize;
-            if (managerProperties.ProgControl.MaxProgDataSize > 8194d)
+            if (managerProperties.ProgControl.MaxProgDataSize > Constants.MAX_PACKET_SIZE)
             {
-                throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + 8194d);
+                throw new FirmwareCommandException("Maximum program data size error: device/PC = " + managerProperties.ProgControl.MaxProgDataSize + "/" + Constants.MAX_PACKET_SIZE);
             }
             return new StartUploadSdiCommand(new StartUploadRecord(version, revision, maxFrameLength, isBootCodeUpgradable, deviceId));
         }

@@ -8,7 +8,7 @@ namespace DeviceFirmwareUpdaterPC.Messages.Reply
     /// </summary>
     public class BootPasswordReply : AbstractFirmwareReply
     {
-        public BootPasswordReply(byte deviceId, byte[] password) : base(6, CommandKind.BootPassword)
+        public BootPasswordReply(byte deviceId, byte[] password) : base(Constants.BOOT_REPLY_ENCODING_LENGTH, CommandKind.BootPassword)
         {
             DeviceId = deviceId;
             Password = password;
@@ -22,15 +22,15 @@ namespace DeviceFirmwareUpdaterPC.Messages.Reply
             var offset = payloadSegment.Offset;
             payloadSegment.Array[offset++] = DeviceId;
             // Password must hold at least 5 bytes. Only the first 5 are sent.
-            Array.Copy(Password, 0, payloadSegment.Array, offset, 5);
+            Array.Copy(Password, 0, payloadSegment.Array, offset, Constants.BOOT_PASSWORD_LENGTH);
         }
 
         internal BootPasswordReply Deserialize(ArraySegment<byte> payloadSegment)
         {
             var offset = payloadSegment.Offset;
             var deviceId = payloadSegment.Array[offset++];
-            var buffer = new byte[5];
-            Array.Copy(payloadSegment.Array, offset, buffer, 0, 5);
+            var buffer = new byte[Constants.BOOT_PASSWORD_LENGTH];
+            Array.Copy(payloadSegment.Array, offset, buffer, 0, Constants.BOOT_PASSWORD_LENGTH);
             return new BootPasswordReply(deviceId, buffer);
         }
 
