@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
 // ReSharper disable UnusedMember.Local

@@ -243,12 +243,10 @@ namespace DeviceFirmwareUpdaterPC.Device.Physical
                 // arrive within 100 ms.
                 if (_managerProperties.SelectedDeviceType == DeviceType.SDI)
                 {
-                    var readBytes = new byte[currentWrite];
-
                     // SDI has echo coming back on the RS485 interface
                     // we need to read it and do nothing with it
                     for (var i = 0; i < currentWrite; i++)
-                        readBytes[i] = ReadByte(100);
+                        ReadByte(100);
                 }
 
                 byteOffset += currentWrite;
